@@ -1,0 +1,12 @@
+namespace Lorvatec.WeighStation.Host.Api;
+
+public sealed record IndicatorTareBody(decimal Value);
+
+public sealed record RemoteBody(string SerialNumber, string Name, string Note);
+
+public sealed record EnabledBody(bool Enabled);
+
+/// <summary>
+/// Values are nullable, so a key may arrive with JSON null.
+/// </summary>
+public sealed record ConfigurationBody(Dictionary<string, string?> Changes);
