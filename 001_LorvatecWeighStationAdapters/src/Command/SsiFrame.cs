@@ -103,10 +103,10 @@ public static class SsiFrame
         }
 
         message = new SsiMessage(
-            opcode: bytes[1],
-            sourceId: bytes[2],
-            status: bytes[3],
-            data: bytes.Slice(HeaderLength, dataLength - HeaderLength).ToArray());
+            Opcode: bytes[1],
+            Source: bytes[2],
+            Status: bytes[3],
+            Data: bytes.Slice(HeaderLength, dataLength - HeaderLength).ToArray());
         consumed = total;
         return true;
     }

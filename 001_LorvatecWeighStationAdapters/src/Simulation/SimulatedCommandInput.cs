@@ -59,7 +59,7 @@ public sealed class SimulatedCommandInput : ICommandInput
         // An unbounded channel accepts every write while its writer is open, and nothing here
         // completes it, so no scan is dropped.
         _scans.Writer.TryWrite(
-            new InputEvent(SourceId, InputKind.BarcodeScan, content, received, raw));
+            new InputEvent(SourceId, InputKind.Scan, content, received, raw));
     }
 
     public Task<bool> TryAcknowledgeAsync(

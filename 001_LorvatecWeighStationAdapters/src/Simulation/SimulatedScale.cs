@@ -121,7 +121,7 @@ public sealed class SimulatedScale : IScale
         {
             // A forced failure reports zero weight and gets no alibi reference.
             var captured = new WeightSample(0m, IndicatorTare, Unit, status,
-                WeightOrigin.Gross, At: _time.GetUtcNow(), Raw: $"forced {status}");
+                WeightOrigin.Gross, AlibiReference: null, At: _time.GetUtcNow(), RawFrame: $"forced {status}");
             _traffic.Add(captured.At, TrafficDirection.Inbound, $"capture forced to {status}");
             return Task.FromResult(captured);
         }
@@ -204,6 +204,6 @@ public sealed class SimulatedScale : IScale
             ? $"REXT {(settled ? "ST" : "US")},NT,{(gross - IndicatorTare).ToString("0.0", CultureInfo.InvariantCulture)},PT,{IndicatorTare.ToString("0.0", CultureInfo.InvariantCulture)},{Unit}"
             : $"REXT {(settled ? "ST" : "US")},GS,{gross.ToString("0.0", CultureInfo.InvariantCulture)},{Unit}";
         return new WeightSample(gross, IndicatorTare, Unit,
-            settled ? ScaleStatus.Stable : ScaleStatus.Unstable, origin, At: now, Raw: raw);
+            settled ? ScaleStatus.Stable : ScaleStatus.Unstable, origin, AlibiReference: null, At: now, RawFrame: raw);
     }
 }

@@ -124,7 +124,7 @@ public sealed class EldatTriggerSource : ITriggerSource
                             DeviceState.Faulted,
                             _settings.PortName + " failed while reading: " + exception.Message,
                             lastFrameAt);
-                        _traffic.Add(_time.GetUtcNow(), TrafficDirection.Received, "port lost: " + exception.Message);
+                        _traffic.Add(_time.GetUtcNow(), TrafficDirection.Inbound, "port lost: " + exception.Message);
                         break;
                     }
 
@@ -150,14 +150,14 @@ public sealed class EldatTriggerSource : ITriggerSource
         try
         {
             var link = _links.Open(_settings);
-            _traffic.Add(_time.GetUtcNow(), TrafficDirection.Sent, $"opened {_settings.PortName} at {_settings.BaudRate} Bd 8N1");
+            _traffic.Add(_time.GetUtcNow(), TrafficDirection.Outbound, $"opened {_settings.PortName} at {_settings.BaudRate} Bd 8N1");
             return link;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException)
         {
             // "Port not there / busy" is a normal device state, not an error.
             SetHealth(DeviceState.Faulted, _settings.PortName + " cannot be opened: " + exception.Message, null);
-            _traffic.Add(_time.GetUtcNow(), TrafficDirection.Sent, "open " + _settings.PortName + " failed: " + exception.Message);
+            _traffic.Add(_time.GetUtcNow(), TrafficDirection.Outbound, "open " + _settings.PortName + " failed: " + exception.Message);
             return null;
         }
     }
@@ -181,7 +181,7 @@ public sealed class EldatTriggerSource : ITriggerSource
         foreach (var telegram in reader.Feed(bytes))
         {
             lastFrameAt = now;
-            _traffic.Add(now, TrafficDirection.Received, telegram.Kind + ": " + telegram.Hex);
+            _traffic.Add(now, TrafficDirection.Inbound, telegram.Kind + ": " + telegram.Hex);
 
             // Every frame counts as contact for health, but only transmitter telegrams that carry
             // a trigger can become events.
@@ -194,7 +194,7 @@ public sealed class EldatTriggerSource : ITriggerSource
             if (IsRepeat(trigger, now))
             {
                 // A repeat leaves no event and appears only in the traffic buffer.
-                _traffic.Add(now, TrafficDirection.Received,
+                _traffic.Add(now, TrafficDirection.Inbound,
                     $"suppressed as repeat inside {_tuning.DuplicateWindow.TotalMilliseconds:0} ms: {trigger.ToPayload()}");
                 continue;
             }

@@ -270,7 +270,7 @@ public sealed partial class WeighingGroupAggregate
             return GroupDecision.Reject(new GroupRejection(
                 "nothing-on-the-scale",
                 $"Gross {sample.Gross} kg against a tare of {Tare.Value} kg leaves {qty} kg, so the scale carried nothing.",
-                TareKg: Tare.Value, GrossKg: sample.Gross));
+                Tare: Tare.Value, Gross: sample.Gross));
         }
 
         return GroupDecision.Accept(new WeighingAccepted(
@@ -513,7 +513,7 @@ public sealed partial class WeighingGroupAggregate
                     accepted.Gross, accepted.IndicatorTare, accepted.Origin,
                     ScaleStatus.Stable,
                     accepted.AlibiReference, accepted.MeasuredAt, accepted.Actor,
-                    accepted.ContainerCount));
+                    accepted.ContainerCount, WeighingState.Accepted, null));
                 break;
             case WeighingRejected rejected:
                 _rejections.Add(rejected);
