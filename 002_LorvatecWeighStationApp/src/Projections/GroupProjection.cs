@@ -9,7 +9,7 @@ namespace Lorvatec.WeighStation.App.Projections;
 
 // The read side of the group stream, folded away from the event list.
 //
-// Accepted, discarded and moved weighings become screen lines ordered by Sequence.
+// Accepted and withdrawn (discarded) weighings become screen lines ordered by Sequence.
 // A rejected weighing becomes a discarded line without net weight and with zero indicator tare.
 public static class GroupProjection
 {
@@ -51,7 +51,7 @@ public static class GroupProjection
                 r.Sequence,
                 r.WeighingId,
                 r.Gross,
-                NetWeight: null,
+                Weight: null,
                 IndicatorTare: 0m,
                 Origin: default(WeightOrigin),
                 ScaleStatus: r.Status,
@@ -64,7 +64,7 @@ public static class GroupProjection
             .OrderBy(r => r.Sequence)
             .ToList();
 
-        // Only accepted lines count here; moved lines are counted separately below.
+        // Only accepted lines count here; withdrawn lines are counted separately below.
         var accepted = weighings.Where(w => w.State == WeighingState.Accepted).ToList();
 
         return new GroupDetail(
@@ -83,7 +83,7 @@ public static class GroupProjection
             TotalWeight(group),
             accepted.Count,
             rejected.Count,
-            weighings.Count(w => w.State == WeighingState.Moved),
+            weighings.Count(w => w.State == WeighingState.Discarded),
             group.ContainerCount,
             AveragePerContainer(group),
             weighings,

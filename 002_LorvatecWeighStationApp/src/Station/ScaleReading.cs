@@ -19,4 +19,4 @@ public sealed record ScaleReading(
     WeightOrigin Origin,
     DateTimeOffset At,
     bool Reachable,
-    string Detail);
+    string? Detail = null);

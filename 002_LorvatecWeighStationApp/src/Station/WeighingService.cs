@@ -279,7 +279,7 @@ public sealed class WeighingService
         // UTC. Just after local midnight, the new day's sequence is therefore used.
         GroupNumber number = await _groups.NextNumberAsync(_options.StationId, DateOnly.FromDateTime(now.DateTime), cancellationToken).ConfigureAwait(false);
         GroupDecision decision = WeighingGroupAggregate.Open(
-            Guid.CreateVersion7(), number, _options.StationId, serial: remote,
+            Guid.CreateVersion7(), number, _options.StationId, boundRemoteId: remote,
             request.Reference, request.Fields, now, actor: "station");
         if (!decision.IsAccepted)
         {
@@ -337,7 +337,7 @@ public sealed class WeighingService
     public Task<CommandOutcome> CaptureTareAsync(GroupNumber number, TareRequest request, CancellationToken cancellationToken) =>
         ExecuteAsync(number, async (group, now) =>
         {
-            TareSource source = request.Acquisition == TareAcquisition.Measured ? TareSource.Measured : TareSource.Entered;
+            TareSource source = request.Acquisition == TareAcquisition.Weighed ? TareSource.Measured : TareSource.Entered;
             TareAttempt attempt = await ReadTareAsync(request, source, now, cancellationToken).ConfigureAwait(false);
             return attempt.Tare is null ? GroupDecision.Reject(attempt.Failure!) : group.CaptureTare(attempt.Tare, now, actor: "station");
         }, cancellationToken);
@@ -346,7 +346,7 @@ public sealed class WeighingService
         ExecuteAsync(number,
             (group, now) => Task.FromResult(group.Close(now, actor: "station")),
             cancellationToken,
-            signal: SignalKind.CloseGroup);
+            signal: SignalKind.GroupClosed);
 
     public Task<CommandOutcome> DiscardAsync(GroupNumber number, string reason, CancellationToken cancellationToken) =>
         ExecuteAsync(number, (group, now) => Task.FromResult(group.Discard(reason, now, actor: "station")), cancellationToken);
@@ -506,7 +506,7 @@ public sealed class WeighingService
             // group opens.
             WeighingGroupAggregate? group = _live.Values.FirstOrDefault(candidate =>
                 string.Equals(candidate.BoundRemoteId, serial, StringComparison.OrdinalIgnoreCase)
-                && candidate.State is GroupState.WaitingForScale or GroupState.Weighing);
+                && candidate.State is GroupState.Prepared or GroupState.Weighing);
 
             if (group is null)
             {
@@ -560,9 +560,9 @@ public sealed class WeighingService
             // The first press on a group with no tare takes the tare instead of a lift. A group
             // that already carries a tare, for example one carried over, weighs from its first
             // press.
-            GroupDecision decision = group.State == GroupState.WaitingForScale && group.Tare is null
+            GroupDecision decision = group.State == GroupState.Prepared && group.Tare is null
                 ? TareFromTrigger(group, sample, serial)
-                : group.RecordWeighing(sample, serial, at: _clock.Now);
+                : group.RecordWeighing(sample, serial, containerCount: null, at: _clock.Now);
 
             if (!decision.IsAccepted)
             {
@@ -613,7 +613,7 @@ public sealed class WeighingService
     private WeighingGroupAggregate? HeldBy(string serial) =>
         _live.Values.FirstOrDefault(group =>
             string.Equals(group.BoundRemoteId, serial, StringComparison.OrdinalIgnoreCase)
-            && group.State is not (GroupState.Printed or GroupState.Completed));
+            && group.State is not (GroupState.Printed or GroupState.Done));
 
     /// <summary>
     /// The live group waiting for its first press to bind a remote, if any:
@@ -621,7 +621,7 @@ public sealed class WeighingService
     /// than refusing it.
     /// </summary>
     private WeighingGroupAggregate? Waiting() =>
-        _live.Values.FirstOrDefault(group => group.BoundRemoteId is null && group.State == GroupState.WaitingForScale);
+        _live.Values.FirstOrDefault(group => group.BoundRemoteId is null && group.State == GroupState.Prepared);
 
     /// <summary>
     /// Bind a waiting group to the remote that pressed. A serial nobody
@@ -647,7 +647,7 @@ public sealed class WeighingService
         }
         // The pressing serial is passed as the cause, so the binding is attributed to the remote
         // rather than to "station".
-        GroupDecision decision = group.BindRemote(serial, _clock.Now, cause: serial);
+        GroupDecision decision = group.BindRemote(serial, _clock.Now, actor: serial);
         if (!decision.IsAccepted)
         {
             await RefuseTriggerAsync(input, decision.Rejection!, cancellationToken).ConfigureAwait(false);
@@ -671,7 +671,7 @@ public sealed class WeighingService
         }
         // The remote's serial is recorded as the actor, unlike tares taken from the screens, which
         // use "station".
-        var context = new TareContext(sample.Gross, TareSource.Measured, TareQuality.Captured, now, actor: serial, note: $"taken by the first press, {sample.Status}, {sample.Origin}");
+        var context = new TareContext(sample.Gross, TareSource.Measured, TareQuality.Captured, now, CapturedBy: serial, Note: $"taken by the first press, {sample.Status}, {sample.Origin}");
         return group.CaptureTare(context, now, actor: serial);
     }
 
@@ -765,7 +765,7 @@ public sealed class WeighingService
             {
                 return new TareAttempt(null, new GroupRejection("value-out-of-range", "An entered tare needs a value."));
             }
-            return new TareAttempt(new TareContext(typed, source, TareQuality.Entered, now, actor: "station", note: Note(request.Note, "entered")), null);
+            return new TareAttempt(new TareContext(typed, source, TareQuality.Entered, now, CapturedBy: "station", Note: Note(request.Note, "entered")), null);
         }
         WeightSample sample;
         try
@@ -783,8 +783,8 @@ public sealed class WeighingService
             _log.LogWarning("Tare refused: the indicator reported {Status}", sample.Status);
             return new TareAttempt(null, new GroupRejection("tare-not-taken", $"The indicator reported {sample.Status}, so no tare was taken."));
         }
-        return new TareAttempt(new TareContext(sample.Gross, source, TareQuality.Captured, now, actor: "station",
-            note: Note(request.Note, $"weighed, {sample.Status}, {sample.Origin}")), null);
+        return new TareAttempt(new TareContext(sample.Gross, source, TareQuality.Captured, now, CapturedBy: "station",
+            Note: Note(request.Note, $"weighed, {sample.Status}, {sample.Origin}")), null);
     }
 
     /// <summary>

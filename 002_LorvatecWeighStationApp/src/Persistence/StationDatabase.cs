@@ -1,0 +1,32 @@
+using Lorvatec.WeighStation.App.Configuration;
+using Microsoft.Data.Sqlite;
+
+namespace Lorvatec.WeighStation.App.Persistence;
+
+/// <summary>
+/// The one SQLite file the remote inventory and the weighing log share (ADR 0008), named by
+/// Station:Database:Path under the data root.
+/// </summary>
+internal static class StationDatabase
+{
+    public static string ConnectionString(StationPaths paths, StationOptions options)
+    {
+        string path = paths.InDataRoot(options.Database.Path);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        return new SqliteConnectionStringBuilder { DataSource = path }.ToString();
+    }
+
+    public static SqliteConnection Open(string connectionString)
+    {
+        var connection = new SqliteConnection(connectionString);
+        connection.Open();
+        return connection;
+    }
+
+    public static void Execute(SqliteConnection connection, string sql)
+    {
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        command.ExecuteNonQuery();
+    }
+}
