@@ -10,3 +10,11 @@ public sealed record EnabledBody(bool Enabled);
 /// Values are nullable, so a key may arrive with JSON null.
 /// </summary>
 public sealed record ConfigurationBody(Dictionary<string, string?> Changes);
+
+public sealed record ContainerCountBody(int? Count);
+
+public sealed record ReasonBody(string Reason);
+
+public sealed record LoadBody(decimal Gross);
+
+public sealed record ScanBody(string Content);
