@@ -1,3 +1,5 @@
+using Lorvatec.WeighStation.App.Station;
+
 namespace Lorvatec.WeighStation.Host.Api;
 
 public sealed record IndicatorTareBody(decimal Value);
@@ -18,3 +20,7 @@ public sealed record ReasonBody(string Reason);
 public sealed record LoadBody(decimal Gross);
 
 public sealed record ScanBody(string Content);
+
+public sealed record TareCorrectionBody(TareAcquisition Acquisition, decimal? Value, string? Note, string Reason);
+
+public sealed record SinkBody(string Sink);

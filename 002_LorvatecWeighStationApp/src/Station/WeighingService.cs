@@ -351,6 +351,61 @@ public sealed class WeighingService
     public Task<CommandOutcome> DiscardAsync(GroupNumber number, string reason, CancellationToken cancellationToken) =>
         ExecuteAsync(number, (group, now) => Task.FromResult(group.Discard(reason, now, actor: "station")), cancellationToken);
 
+    public Task<CommandOutcome> PauseAsync(GroupNumber number, string reason, CancellationToken cancellationToken) =>
+        ExecuteAsync(number, (group, now) => Task.FromResult(group.Pause(reason, now, actor: "station")), cancellationToken);
+
+    public Task<CommandOutcome> ResumeAsync(GroupNumber number, CancellationToken cancellationToken) =>
+        ExecuteAsync(number, (group, now) => Task.FromResult(group.Resume(now, actor: "station")), cancellationToken);
+
+    public Task<CommandOutcome> StartReviewAsync(GroupNumber number, CancellationToken cancellationToken) =>
+        ExecuteAsync(number, (group, now) => Task.FromResult(group.StartReview(now, actor: "station")), cancellationToken);
+
+    /// <summary>Replace the tare, measured or typed as <see cref="CaptureTareAsync"/> takes it, with the reason on record.</summary>
+    public Task<CommandOutcome> CorrectTareAsync(GroupNumber number, TareRequest request, string reason, CancellationToken cancellationToken) =>
+        ExecuteAsync(number, async (group, now) =>
+        {
+            TareSource source = request.Acquisition == TareAcquisition.Weighed ? TareSource.Measured : TareSource.Entered;
+            TareAttempt attempt = await ReadTareAsync(request, source, now, cancellationToken).ConfigureAwait(false);
+            return attempt.Tare is null ? GroupDecision.Reject(attempt.Failure!) : group.CorrectTare(attempt.Tare, reason, now, actor: "station");
+        }, cancellationToken);
+
+    /// <summary>Withdraw the lift at <paramref name="sequence"/>; it stays listed and counts towards nothing.</summary>
+    public Task<CommandOutcome> DiscardWeighingAsync(GroupNumber number, int sequence, string reason, CancellationToken cancellationToken) =>
+        ExecuteAsync(number, (group, now) => Task.FromResult(group.DiscardWeighing(sequence, reason, now, actor: "station")), cancellationToken);
+
+    public Task<CommandOutcome> ExportAsync(GroupNumber number, string sink, CancellationToken cancellationToken) =>
+        ExecuteAsync(number, (group, now) => Task.FromResult(group.Export(sink, now, actor: "station")), cancellationToken);
+
+    /// <summary>
+    /// Mark every live group that has stood open longer than Station:OrphanAfter as orphaned,
+    /// where the transition table lets it be, and tell the surfaces (ADR 0018). The host runs this
+    /// after <see cref="LoadAsync"/> and then once a minute.
+    /// </summary>
+    public async Task MarkOrphanedAsync(CancellationToken cancellationToken)
+    {
+        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            DateTimeOffset now = _clock.Now;
+            foreach (WeighingGroupAggregate group in _live.Values.ToList())
+            {
+                if (!GroupTransitions.IsAllowed(group.State, GroupCommand.MarkOrphaned) || now - group.OpenedAt <= _options.OrphanAfter)
+                {
+                    continue;
+                }
+
+                await _groups.ExecuteAsync(group, group.MarkOrphaned(now, actor: "station"), cancellationToken).ConfigureAwait(false);
+                Track(group);
+                _log.LogWarning("Group {Number} has been open since {OpenedAt} and is marked orphaned", group.Number, group.OpenedAt);
+                await NotifyAsync(group, cancellationToken).ConfigureAwait(false);
+            }
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
     /// <summary>Render without consuming the label number.</summary>
     public async Task<LabelPreview?> PreviewLabelAsync(GroupNumber number, CancellationToken cancellationToken)
     {

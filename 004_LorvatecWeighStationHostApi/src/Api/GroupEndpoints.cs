@@ -47,6 +47,26 @@ public static class GroupEndpoints
         groups.MapPost("/{number}/close-and-print", async (GroupNumber number, WeighingService station, CancellationToken cancellationToken) =>
             ApiResults.From(await station.CloseAndPrintAsync(number, cancellationToken).ConfigureAwait(false)));
 
+        groups.MapPost("/{number}/pause", async (GroupNumber number, ReasonBody body, WeighingService station, CancellationToken cancellationToken) =>
+            ApiResults.From(await station.PauseAsync(number, body.Reason, cancellationToken).ConfigureAwait(false)));
+
+        groups.MapPost("/{number}/resume", async (GroupNumber number, WeighingService station, CancellationToken cancellationToken) =>
+            ApiResults.From(await station.ResumeAsync(number, cancellationToken).ConfigureAwait(false)));
+
+        groups.MapPost("/{number}/review", async (GroupNumber number, WeighingService station, CancellationToken cancellationToken) =>
+            ApiResults.From(await station.StartReviewAsync(number, cancellationToken).ConfigureAwait(false)));
+
+        groups.MapPost("/{number}/tare-correction", async (GroupNumber number, TareCorrectionBody body, WeighingService station, CancellationToken cancellationToken) =>
+            ApiResults.From(await station.CorrectTareAsync(number, new TareRequest(body.Acquisition, body.Value, body.Note), body.Reason, cancellationToken).ConfigureAwait(false)));
+
+        groups.MapPost("/{number}/weighings/{sequence:int}/discard", async (GroupNumber number, int sequence, ReasonBody body, WeighingService station, CancellationToken cancellationToken) =>
+            ApiResults.From(await station.DiscardWeighingAsync(number, sequence, body.Reason, cancellationToken).ConfigureAwait(false)));
+
+        groups.MapPost("/{number}/export", async (GroupNumber number, SinkBody body, WeighingService station, CancellationToken cancellationToken) =>
+            string.IsNullOrWhiteSpace(body.Sink)
+                ? ApiResults.Invalid("An export names its sink.")
+                : ApiResults.From(await station.ExportAsync(number, body.Sink, cancellationToken).ConfigureAwait(false)));
+
         // The picture comes as base64 in the JSON; a group that has not closed has no result to show.
         groups.MapGet("/{number}/label", async (GroupNumber number, WeighingService station, CancellationToken cancellationToken) =>
         {
