@@ -1,5 +1,6 @@
 using Lorvatec.WeighStation.Adapters.Command;
 using Lorvatec.WeighStation.Adapters.Serial;
+using Lorvatec.WeighStation.Adapters.Signal;
 using Lorvatec.WeighStation.Adapters.Simulation;
 using Lorvatec.WeighStation.Adapters.Trigger;
 using Lorvatec.WeighStation.App.Configuration;
@@ -95,6 +96,14 @@ public static class StationDeviceRegistration
             case Simulator:
                 Add<SimulatedSignalDevice, ISignalDevice>(services, (_, time) =>
                     new SimulatedSignalDevice(StationDevices.Signal, time, station.Signal.RingBufferSize));
+                break;
+            case "numato-relay":
+                services.AddSingleton<IRelayBoardFactory, NumatoRelayBoardFactory>();
+                Add<RelaySignalDevice, ISignalDevice>(services, (provider, time) => new RelaySignalDevice(
+                    StationDevices.Signal, station.Signal.Endpoint!,
+                    new RelaySignalTuning(station.Signal.Channel, station.Signal.ShortTone, station.Signal.LongTone,
+                        station.Signal.Gap, station.Signal.CommandTimeout, station.Signal.RingBufferSize),
+                    station.Signal.TonesFor, provider.GetRequiredService<IRelayBoardFactory>(), time));
                 break;
             default:
                 throw NoAdapter("Signal", station.Signal.Driver);
