@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Threading.Channels;
 using Lorvatec.WeighStation.App.Configuration;
 using Lorvatec.WeighStation.App.Station;
@@ -37,7 +38,10 @@ public sealed class WebhookForwarder(IOptions<StationOptions> options, ILogger<W
             timeout.CancelAfter(_webhook.Timeout);
             try
             {
-                using var response = await _http.PostAsJsonAsync(_webhook.Url, notification, timeout.Token).ConfigureAwait(false);
+                // Buffered, so the body goes with its Content-Length rather than chunked.
+                using var content = JsonContent.Create(notification);
+                await content.LoadIntoBufferAsync(timeout.Token).ConfigureAwait(false);
+                using var response = await _http.PostAsync(_webhook.Url, content, timeout.Token).ConfigureAwait(false);
                 response.EnsureSuccessStatusCode();
             }
             catch (Exception exception) when (!stoppingToken.IsCancellationRequested)
