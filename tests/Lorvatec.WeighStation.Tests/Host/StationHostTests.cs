@@ -1,10 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using Lorvatec.WeighStation.Adapters.Simulation;
 using Lorvatec.WeighStation.App.Station;
 using Lorvatec.WeighStation.Core.Identity;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.Options;
 
 namespace Lorvatec.WeighStation.Tests.Host;
 
@@ -44,10 +46,10 @@ public sealed class StationHostTests
     }
 
     [Fact]
-    public async Task A_connected_surface_receives_the_live_weight()
+    public async Task Surfaces_hear_the_live_weight_technicians_the_refusals_and_the_asking_panel_its_scan()
     {
         using var station = new StationFactory();
-        station.Get<Lorvatec.WeighStation.Adapters.Simulation.SimulatedScale>().PlaceLoad(125m);
+        station.Get<SimulatedScale>().PlaceLoad(125m);
         await using var surface = new HubConnectionBuilder()
             .WithUrl(new Uri(station.Server.BaseAddress, "hubs/station"), options =>
             {
@@ -56,8 +58,14 @@ public sealed class StationHostTests
             })
             .Build();
         var reading = new TaskCompletionSource<JsonElement>();
+        var refused = new TaskCompletionSource<JsonElement>();
+        var scanned = new TaskCompletionSource<JsonElement>();
         surface.On<JsonElement>("ScaleReadingChanged", value => reading.TrySetResult(value));
+        surface.On<JsonElement>("TriggerRefused", value => refused.TrySetResult(value));
+        surface.On<JsonElement>("CodeScanned", value => scanned.TrySetResult(value));
         await surface.StartAsync();
+        await surface.InvokeAsync("JoinTechnicians");
+        await surface.InvokeAsync("ExpectScan");
 
         for (int i = 0; i < 100 && !reading.Task.IsCompleted; i++)
         {
@@ -68,6 +76,25 @@ public sealed class StationHostTests
         var received = await reading.Task.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal(125m, received.GetProperty("gross").GetDecimal());
         Assert.Equal("Stable", received.GetProperty("status").GetString());
+
+        station.Press("0000FF");
+        Assert.Equal("remote-not-bound", (await refused.Task.WaitAsync(TimeSpan.FromSeconds(5))).GetProperty("code").GetString());
+        station.Get<SimulatedCommandInput>().Scan("4006381333931");
+        Assert.Equal("4006381333931", (await scanned.Task.WaitAsync(TimeSpan.FromSeconds(5))).GetProperty("content").GetString());
+    }
+
+    [Fact]
+    public void A_bad_setting_or_a_binding_outside_loopback_stops_the_start()
+    {
+        using (var invalid = new StationFactory("""{ "Station": { "StationId": "toolong!", "OrphanAfter": "00:00:00" } }"""))
+        {
+            var failure = Assert.Throws<OptionsValidationException>(() => invalid.Services);
+            Assert.Contains("Station:StationId 'toolong!'", failure.Message);
+            Assert.Contains("Station:OrphanAfter", failure.Message);
+        }
+
+        using var open = new StationFactory("""{ "urls": "http://0.0.0.0:5080" }""");
+        Assert.StartsWith("'urls' binds to 'http://0.0.0.0:5080'", Assert.Throws<InvalidOperationException>(() => open.Services).Message);
     }
 
     private static int FreePort()
