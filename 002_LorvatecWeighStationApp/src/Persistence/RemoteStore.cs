@@ -40,17 +40,16 @@ public sealed class RemoteStore
     public async Task<IReadOnlyList<RegisteredRemote>> ListAsync(CancellationToken cancellationToken)
     {
         await using var connection = StationDatabase.Open(_connectionString);
-        await using var command = connection.CreateCommand();
-        command.CommandText = "SELECT serial, name, enabled, learned_at, note FROM remotes ORDER BY name COLLATE NOCASE";
+        await using var command = StationDatabase.Command(connection,
+            "SELECT serial, name, enabled, learned_at, note FROM remotes ORDER BY name COLLATE NOCASE");
         return await ReadAsync(command, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<RegisteredRemote?> FindAsync(string serialNumber, CancellationToken cancellationToken)
     {
         await using var connection = StationDatabase.Open(_connectionString);
-        await using var command = connection.CreateCommand();
-        command.CommandText = "SELECT serial, name, enabled, learned_at, note FROM remotes WHERE serial = $serial";
-        command.Parameters.AddWithValue("$serial", serialNumber);
+        await using var command = StationDatabase.Command(connection,
+            "SELECT serial, name, enabled, learned_at, note FROM remotes WHERE serial = $serial", ("$serial", serialNumber));
         return (await ReadAsync(command, cancellationToken).ConfigureAwait(false)).SingleOrDefault();
     }
 
@@ -61,15 +60,12 @@ public sealed class RemoteStore
     public async Task<RemoteStoreResult> SaveAsync(RemoteTrigger remote, string name, string? note, DateTimeOffset learnedAt, CancellationToken cancellationToken)
     {
         await using var connection = StationDatabase.Open(_connectionString);
-        await using var command = connection.CreateCommand();
-        command.CommandText = """
+        await using var command = StationDatabase.Command(connection, """
             INSERT INTO remotes (serial, name, enabled, learned_at, note) VALUES ($serial, $name, 1, $learned, $note)
             ON CONFLICT (serial) DO UPDATE SET name = excluded.name, note = excluded.note
-            """;
-        command.Parameters.AddWithValue("$serial", remote.SerialNumber);
-        command.Parameters.AddWithValue("$name", name.Trim());
-        command.Parameters.AddWithValue("$learned", learnedAt.ToString("O", CultureInfo.InvariantCulture));
-        command.Parameters.AddWithValue("$note", (object?)note ?? DBNull.Value);
+            """,
+            ("$serial", remote.SerialNumber), ("$name", name.Trim()),
+            ("$learned", learnedAt.ToString("O", CultureInfo.InvariantCulture)), ("$note", (object?)note ?? DBNull.Value));
         try
         {
             await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
@@ -82,19 +78,16 @@ public sealed class RemoteStore
     }
 
     public Task<RemoteStoreResult> SetEnabledAsync(string serialNumber, bool enabled, CancellationToken cancellationToken) =>
-        ChangeAsync("UPDATE remotes SET enabled = $enabled WHERE serial = $serial", serialNumber, enabled, cancellationToken);
+        ChangeAsync("UPDATE remotes SET enabled = $enabled WHERE serial = $serial", cancellationToken, ("$serial", serialNumber), ("$enabled", enabled));
 
     public Task<RemoteStoreResult> DeleteAsync(string serialNumber, CancellationToken cancellationToken) =>
-        ChangeAsync("DELETE FROM remotes WHERE serial = $serial", serialNumber, enabled: false, cancellationToken);
+        ChangeAsync("DELETE FROM remotes WHERE serial = $serial", cancellationToken, ("$serial", serialNumber));
 
     /// <summary>Runs a change on one serial; no row touched means it is not registered.</summary>
-    private async Task<RemoteStoreResult> ChangeAsync(string sql, string serialNumber, bool enabled, CancellationToken cancellationToken)
+    private async Task<RemoteStoreResult> ChangeAsync(string sql, CancellationToken cancellationToken, params (string Name, object Value)[] parameters)
     {
         await using var connection = StationDatabase.Open(_connectionString);
-        await using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        command.Parameters.AddWithValue("$serial", serialNumber);
-        command.Parameters.AddWithValue("$enabled", enabled);
+        await using var command = StationDatabase.Command(connection, sql, parameters);
         int changed = await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         return changed == 0 ? RemoteStoreResult.NotFound : RemoteStoreResult.Stored;
     }

@@ -116,7 +116,7 @@ public sealed class SqliteEventStore : IEventStore
     public async Task<IReadOnlyList<StoredEvent>> ReadGroupAsync(Guid groupId, CancellationToken cancellationToken)
     {
         await using var connection = StationDatabase.Open(_connectionString);
-        await using var command = Command(connection,
+        await using var command = StationDatabase.Command(connection,
             "SELECT position, type, payload, time_uncertain, recorded_at FROM group_events WHERE group_id = $id ORDER BY position",
             ("$id", groupId.ToString()));
         var stored = new List<StoredEvent>();
@@ -188,7 +188,7 @@ public sealed class SqliteEventStore : IEventStore
     private async Task<IReadOnlyList<Guid>> IdsAsync(string sql, CancellationToken cancellationToken, params (string Name, object Value)[] parameters)
     {
         await using var connection = StationDatabase.Open(_connectionString);
-        await using var command = Command(connection, sql, parameters);
+        await using var command = StationDatabase.Command(connection, sql, parameters);
         var ids = new List<Guid>();
         await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
@@ -201,27 +201,14 @@ public sealed class SqliteEventStore : IEventStore
 
     private static async Task<object?> ScalarAsync(SqliteConnection connection, string sql, CancellationToken cancellationToken, params (string Name, object Value)[] parameters)
     {
-        await using var command = Command(connection, sql, parameters);
+        await using var command = StationDatabase.Command(connection, sql, parameters);
         object? value = await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
         return value is DBNull ? null : value;
     }
 
     private static async Task ExecuteAsync(SqliteConnection connection, string sql, CancellationToken cancellationToken, params (string Name, object Value)[] parameters)
     {
-        await using var command = Command(connection, sql, parameters);
+        await using var command = StationDatabase.Command(connection, sql, parameters);
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
-    }
-
-    /// <summary>A command on the connection, in its open transaction if there is one.</summary>
-    private static SqliteCommand Command(SqliteConnection connection, string sql, params (string Name, object Value)[] parameters)
-    {
-        var command = connection.CreateCommand();
-        command.CommandText = sql;
-        foreach (var (name, value) in parameters)
-        {
-            command.Parameters.AddWithValue(name, value);
-        }
-
-        return command;
     }
 }

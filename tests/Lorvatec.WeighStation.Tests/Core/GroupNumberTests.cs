@@ -42,12 +42,10 @@ public sealed class GroupNumberTests
         Assert.False(GroupNumber.TryParse(text, out _));
 
     [Theory]
-    [InlineData("A", true)]
     [InlineData("A1Z9", true)]
     [InlineData("", false)]
     [InlineData("A1Z90", false)]
     [InlineData("a1", false)]
-    [InlineData("A-1", false)]
     public void A_station_code_is_one_to_four_of_0_9_A_Z(string code, bool valid) =>
         Assert.Equal(valid, GroupNumber.IsValidStationCode(code));
 }

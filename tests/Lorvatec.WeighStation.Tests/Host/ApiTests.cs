@@ -81,6 +81,7 @@ public sealed class ApiTests : IDisposable
         Assert.Equal("reason-required", (await _api.PostAsync($"/api/groups/{number}/discard", new { reason = "" }, HttpStatusCode.Conflict)).GetProperty("code").GetString());
         Assert.Equal("remote-already-bound", (await _api.PostAsync("/api/groups", new { remoteSerial = "A1B2C3" }, HttpStatusCode.Conflict)).GetProperty("code").GetString());
         Assert.Equal("remote-not-registered", (await _api.PostAsync("/api/groups", new { remoteSerial = "FFFFFF" }, HttpStatusCode.Conflict)).GetProperty("code").GetString());
+        Assert.Equal("value-out-of-range", (await _api.PostAsync("/api/groups", new { remoteSerial = "XYZ" }, HttpStatusCode.Conflict)).GetProperty("code").GetString());
 
         var discarded = await _api.PostAsync($"/api/groups/{number}/discard", new { reason = "Fehlbedienung" });
         Assert.Equal("Discarded", discarded.GetProperty("state").GetString());
