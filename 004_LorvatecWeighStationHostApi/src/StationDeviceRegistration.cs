@@ -1,4 +1,6 @@
 using Lorvatec.WeighStation.Adapters.Command;
+using Lorvatec.WeighStation.Adapters.Printer;
+using Lorvatec.WeighStation.Adapters.Scale;
 using Lorvatec.WeighStation.Adapters.Serial;
 using Lorvatec.WeighStation.Adapters.Signal;
 using Lorvatec.WeighStation.Adapters.Simulation;
@@ -34,6 +36,11 @@ public static class StationDeviceRegistration
             case Simulator:
                 Add<SimulatedScale, IScale>(services, (_, time) => new SimulatedScale(StationDevices.Scale, time,
                     new SimulatedScaleOptions(AlibiMemory: station.Scale.AlibiMemory), station.Scale.RingBufferSize));
+                break;
+            case "dini-tcp":
+                Add<DiniTcpScale, IScale>(services, (_, time) => new DiniTcpScale(StationDevices.Scale,
+                    station.Scale.Endpoint!, station.Scale.Port, station.Scale.AddressPrefix ? station.Scale.Address : null,
+                    station.Scale.AlibiMemory, time, station.Scale.RingBufferSize));
                 break;
             default:
                 throw NoAdapter("Scale", station.Scale.Driver);
@@ -86,6 +93,10 @@ public static class StationDeviceRegistration
             case Simulator:
                 Add<FileLabelPrinter, ILabelPrinter>(services, (_, time) => new FileLabelPrinter(StationDevices.Printer,
                     paths.InDataRoot(station.Printer.OutputDirectory), time, station.Printer.RingBufferSize));
+                break;
+            case "zebra-tcp":
+                Add<ZebraTcpPrinter, ILabelPrinter>(services, (_, time) => new ZebraTcpPrinter(StationDevices.Printer,
+                    station.Printer.Endpoint!, station.Printer.Port, time, station.Printer.RingBufferSize));
                 break;
             default:
                 throw NoAdapter("Printer", station.Printer.Driver);

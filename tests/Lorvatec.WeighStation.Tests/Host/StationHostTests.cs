@@ -1,9 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using Lorvatec.WeighStation.Adapters.Printer;
 using Lorvatec.WeighStation.Adapters.Simulation;
 using Lorvatec.WeighStation.App.Station;
 using Lorvatec.WeighStation.Core.Identity;
+using Lorvatec.WeighStation.Core.Ports;
+using Lorvatec.WeighStation.Tests.Adapters;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Options;
@@ -81,6 +84,25 @@ public sealed class StationHostTests
         Assert.Equal("remote-not-bound", (await refused.Task.WaitAsync(TimeSpan.FromSeconds(5))).GetProperty("code").GetString());
         station.Get<SimulatedCommandInput>().Scan("4006381333931");
         Assert.Equal("4006381333931", (await scanned.Task.WaitAsync(TimeSpan.FromSeconds(5))).GetProperty("content").GetString());
+    }
+
+    [Fact]
+    public async Task On_the_dini_tcp_and_zebra_tcp_drivers_the_live_weight_comes_from_the_indicator()
+    {
+        using var indicator = new TcpPeer();
+        using var printer = new TcpPeer();
+        using var station = new StationFactory($$"""
+            { "Station": { "Scale": { "Driver": "dini-tcp", "Endpoint": "127.0.0.1", "Port": {{indicator.Port}} },
+                           "Printer": { "Driver": "zebra-tcp", "Endpoint": "127.0.0.1", "Port": {{printer.Port}} } } }
+            """);
+        var api = new StationApi(station.CreateClient());
+
+        Task<string> asked = indicator.AnswerAsync(received => received.EndsWith('\n'), "ST,GS,412.5,kg\r\n");
+        var reading = await api.GetAsync("/api/scale");
+
+        Assert.Equal("REXT\r\n", await asked);
+        Assert.Equal(412.5m, reading.GetProperty("gross").GetDecimal());
+        Assert.IsType<ZebraTcpPrinter>(station.Get<ILabelPrinter>());
     }
 
     [Fact]
