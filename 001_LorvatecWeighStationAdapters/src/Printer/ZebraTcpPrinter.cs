@@ -70,7 +70,7 @@ public sealed class ZebraTcpPrinter : ILabelPrinter
             _traffic.Add(_time.GetUtcNow(), TrafficDirection.Outbound, "~HS");
             var answer = new List<byte>();
             var buffer = new byte[256];
-            while (answer.Count(b => b == Etx) < 3)
+            for (int ends = 0; ends < 3;)
             {
                 int read = await stream.ReadAsync(buffer, token).ConfigureAwait(false);
                 if (read == 0)
@@ -79,6 +79,7 @@ public sealed class ZebraTcpPrinter : ILabelPrinter
                 }
 
                 answer.AddRange(buffer.AsSpan(0, read));
+                ends += buffer.AsSpan(0, read).Count(Etx);
             }
 
             string text = Encoding.ASCII.GetString([.. answer]);
