@@ -137,6 +137,7 @@ public sealed class WeighingService
             // The collection expression materialises the list while the gate is held, so no caller
             // enumerates the dictionary after it is released.
             IReadOnlyList<GroupDetail> result = [.. _live.Values
+                .Where(static group => group.State is not (GroupState.Printed or GroupState.Done))
                 .OrderBy(static group => group.OpenedAt)
                 .Select(GroupProjection.ToDetail)];
             return result;
@@ -874,7 +875,7 @@ public sealed class WeighingService
                 _log.LogWarning("Group {Number}: the indicator still reports a tare of {Tare} kg after CLEAR", number, settled.IndicatorTare);
             }
         }
-        catch (Exception ex) when (ex is IOException or TimeoutException or InvalidOperationException)
+        catch (Exception ex) when (IsDeviceSilent(ex))
         {
             _log.LogWarning(ex, "Group {Number}: the indicator did not answer CLEAR", number);
         }

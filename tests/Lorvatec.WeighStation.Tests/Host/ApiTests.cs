@@ -31,6 +31,7 @@ public sealed class ApiTests : IDisposable
         var printed = await _api.PostAsync($"/api/groups/{number}/close-and-print");
         Assert.Equal("Done", printed.GetProperty("group").GetProperty("state").GetString());
         Assert.Equal("Healthy", printed.GetProperty("health").GetProperty("state").GetString());
+        Assert.Empty((await _api.GetAsync("/api/groups/live")).EnumerateArray());
 
         var group = await _api.GetAsync($"/api/groups/{number}");
         Assert.Equal(380.0m, group.GetProperty("totalWeight").GetDecimal());
