@@ -95,17 +95,17 @@ public sealed class ScannerCommandInput : ICommandInput
             // From here on, TryAcknowledgeAsync queues instead of refusing.
             _listening = true;
 
-            // The result is not checked. A failed SCAN_ENABLE shows only on the traffic tape, and
-            // the beat that follows decides health.
-            _ = await TryCommandAsync(link, 0xE9, "SCAN_ENABLE", cancellationToken)
-                .ConfigureAwait(false);
-
-            // Beating right away sets health from a real answer instead of leaving "Not started."
-            // until the first interval has passed.
-            await BeatAsync(link, session, cancellationToken).ConfigureAwait(false);
-
             try
             {
+                // The result is not checked. A failed SCAN_ENABLE shows only on the traffic tape, and
+                // the beat that follows decides health.
+                _ = await TryCommandAsync(link, 0xE9, "SCAN_ENABLE", cancellationToken)
+                    .ConfigureAwait(false);
+
+                // Beating right away sets health from a real answer instead of leaving "Not started."
+                // until the first interval has passed.
+                await BeatAsync(link, session, cancellationToken).ConfigureAwait(false);
+
                 while (!cancellationToken.IsCancellationRequested)
                 {
                     List<InputEvent> events;
@@ -429,19 +429,21 @@ public sealed class ScannerCommandInput : ICommandInput
 
             collected.AddRange(buffer.AsSpan(0, count).ToArray());
 
-            while (SsiFrame.TryFind(collected.ToArray(), out SsiMessage message, out int endsAt))
+            int from = 0;
+            while (SsiFrame.TryFind(collected.ToArray().AsSpan(from), out SsiMessage message, out int endsAt))
             {
-                // A frame meant for another consumer ends the search and stays in collected, so it
-                // goes back in Heard and the loop reads it as usual.
+                // A frame meant for another consumer stays in collected, so it goes back in Heard
+                // and the loop reads it as usual; the search goes on past it.
                 if (message.Opcode != expected && message.Opcode != 0xD0 && message.Opcode != 0xD1)
                 {
-                    break;
+                    from += endsAt;
+                    continue;
                 }
 
-                // endsAt is taken as the index just past the frame, so the frame starts
-                // FrameLength bytes before it. Example: a frame with 3 data bytes is 9 bytes long,
-                // and endsAt 12 removes indices 3 to 11.
-                collected.RemoveRange(endsAt - FrameLength(message), FrameLength(message));
+                // endsAt is taken as the index just past the frame, counted from where the search
+                // began, so the frame starts FrameLength bytes before it. Example: a frame with 3
+                // data bytes is 9 bytes long, and endsAt 12 removes indices 3 to 11.
+                collected.RemoveRange(from + endsAt - FrameLength(message), FrameLength(message));
 
                 if (message.Opcode == expected)
                 {

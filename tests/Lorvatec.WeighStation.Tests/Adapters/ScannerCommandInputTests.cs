@@ -64,4 +64,20 @@ public sealed class ScannerCommandInputTests
         stop.Cancel();
         Assert.False(await next);
     }
+
+    [Fact]
+    public async Task A_stop_during_the_first_heartbeat_closes_the_port_and_refuses_acknowledgements()
+    {
+        var link = new InMemorySerialLink();
+        var scanner = new ScannerCommandInput("scanner-1", new SerialSettings("memory", 9600), link, TimeProvider.System,
+            Tuning with { HeartbeatTimeout = TimeSpan.FromSeconds(30) });
+        using var stop = new CancellationTokenSource();
+        await using var events = scanner.ListenAsync(stop.Token).GetAsyncEnumerator(stop.Token);
+
+        var next = events.MoveNextAsync();
+        await InMemorySerialLink.WaitUntilAsync(() => link.Written.Any(frame => frame[1] == SsiOpcode.RequestRevision));
+        stop.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(async () => await next);
+        Assert.False(await scanner.TryAcknowledgeAsync(CommandAcknowledgement.Accepted, CancellationToken.None));
+    }
 }
