@@ -1,5 +1,11 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
+using Lorvatec.WeighStation.Adapters.Simulation;
+using Lorvatec.WeighStation.Core.Model;
+using Lorvatec.WeighStation.Core.Ports;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Lorvatec.WeighStation.Tests.Host;
 
@@ -161,5 +167,32 @@ public sealed class ApiTests : IDisposable
         var scale = await _api.GetAsync("/api/devices/scale");
         Assert.Contains("250.5 kg placed", scale.GetProperty("recentTraffic")[0].GetProperty("text").GetString());
         await _api.GetAsync("/api/devices/nothing", HttpStatusCode.NotFound);
+    }
+
+    [Fact]
+    public async Task A_group_opens_when_a_network_indicator_drops_the_socket_on_clear()
+    {
+        using var station = _station.WithWebHostBuilder(builder => builder.ConfigureTestServices(services =>
+            services.AddSingleton<IScale>(provider => new SocketDroppingScale(provider.GetRequiredService<SimulatedScale>()))));
+        var api = new StationApi(station.CreateClient());
+
+        string number = await api.OpenGroupAsync();
+        Assert.Equal(number, Assert.Single((await api.GetAsync("/api/groups/live")).EnumerateArray()).GetProperty("number").GetString());
+    }
+
+    /// <summary>The simulated scale, except that CLEAR fails the way a dropped network connection does.</summary>
+    private sealed class SocketDroppingScale(SimulatedScale scale) : IScale
+    {
+        public string SourceId => scale.SourceId;
+
+        public DeviceHealth Health => scale.Health;
+
+        public IReadOnlyList<RawTraffic> RecentTraffic => scale.RecentTraffic;
+
+        public Task<WeightSample> ReadAsync(CancellationToken cancellationToken) => scale.ReadAsync(cancellationToken);
+
+        public Task<WeightSample> CaptureAsync(CancellationToken cancellationToken) => scale.CaptureAsync(cancellationToken);
+
+        public Task<bool> ClearTareAsync(CancellationToken cancellationToken) => throw new SocketException((int)SocketError.ConnectionReset);
     }
 }
